@@ -146,10 +146,10 @@ int RegOpenKeyEx(void *hive, const char *subKey, unsigned options, int samDesire
 int RegNotifyChangeKeyValue(Key *key, int watchSubtree, unsigned filter, void *event, int asynchronous)
 {
     EndWatch(key);
-    key->fd = inotify_init1(IN_CLOEXEC);
-    AddWatches(key->fd, key->path, watchSubtree);
     if (pipe(key->stop))
         return errno;
+    key->fd = inotify_init1(IN_CLOEXEC);
+    AddWatches(key->fd, key->path, watchSubtree);
     key->filter = filter;
     key->event = event;
     key->watching = !pthread_create(&key->thread, NULL, Watch, key);
