@@ -93,10 +93,10 @@ namespace GarlaRel.RegNotify
         public bool Initialize(string strHive, string strSubkey)
         {
             bool bPathValid = true;
-            string[] strTmp = strHive.Split('\\');
+            string[] strHiveParts = strHive.Split('\\');
 
             //Initialize the hive pointer to create a handle for native functions.
-            m_infoChangeReg.StrHive = strTmp[0];
+            m_infoChangeReg.StrHive = strHiveParts[0];
 
             switch (m_infoChangeReg.StrHive)
             {
