@@ -219,7 +219,7 @@ namespace GarlaRel.RegNotify
                             RegNotifyFilter.Set |
                             RegNotifyFilter.Security;
     
-            IntPtr hive;
+            IntPtr hKey;
             
             int lastError;
          
@@ -228,7 +228,7 @@ namespace GarlaRel.RegNotify
                 m_infoChangeReg.StrSubName,
                 0,
                 KEY_QUERY_VALUE|KEY_NOTIFY|STANDARD_RIGHTS_READ,
-                out hive);
+                out hKey);
             // initialized key
             
             if (lastError != 0)
@@ -243,7 +243,7 @@ namespace GarlaRel.RegNotify
                     _eventTerminate
                 };
                 lastError = RegNotifyChangeKeyValue(
-                    hive,
+                    hKey,
                     m_bWatchSubTree, 
                     m_RegFilter,
                     eventNotify.Handle,
@@ -257,8 +257,8 @@ namespace GarlaRel.RegNotify
                     EventRegChanged(m_infoChangeReg);
             }
 
-            if (hive != IntPtr.Zero)
-                RegCloseKey(hive);
+            if (hKey != IntPtr.Zero)
+                RegCloseKey(hKey);
 
         }
         #endregion
