@@ -213,7 +213,7 @@ namespace GarlaRel.RegNotify
 
         private void ThreadLoop()
         {
-            if (m_RegFilter == 0)
+            if (m_RegFilter == RegNotifyFilter.None)
                 m_RegFilter = RegNotifyFilter.Name |
                             RegNotifyFilter.Attribute |
                             RegNotifyFilter.Set |
